@@ -1,0 +1,3 @@
+namespace TorteVan.Worksheets.WebApi.Controllers
+{
+}

@@ -1,0 +1,135 @@
+using Microsoft.Extensions.Configuration;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using TorteVan.Worksheets.WebApi.Services;
+using TorteVan.Worksheets.WebApi.Models;
+
+namespace TorteVan.Worksheets.WebApi.LiteServices
+{
+    public class LiteAppContentService : IAppContentService
+    {
+        private readonly string _appsInfoFileName;
+        private readonly string _rootAppsDir;
+        private readonly IAuthenticationService _authService;
+
+        public LiteAppContentService(IConfiguration configuration, IAuthenticationService authService)
+        {
+            _authService = authService;
+            _rootAppsDir = configuration["lite-mode-files-path"];
+            _appsInfoFileName = Path.Combine(_rootAppsDir, "apps-info.json");
+            if (!Directory.Exists(_rootAppsDir)) Directory.CreateDirectory(_rootAppsDir);
+            if (!File.Exists(_appsInfoFileName)) File.WriteAllText(_appsInfoFileName, "[]");
+        }
+
+        public Task DeleteApp(string appOwnerName, string appName, int userId)
+        {
+            var userApps = JsonSerializer.Deserialize<List<AppInfo>>(File.ReadAllText(_appsInfoFileName));
+            userApps.Remove(userApps.First(a => a.AppOwner == appOwnerName && a.AppName == appName));
+            File.WriteAllText(_appsInfoFileName, JsonSerializer.Serialize(userApps));
+            Directory.Delete(GetAppContentFolder(appOwnerName, appName), true);
+            return Task.CompletedTask;
+        }
+
+        public Task DeleteFileContent(string appOwnerName, string appName, string fileName, int userId)
+        {
+            var path = GetAppContentFolder(appOwnerName, appName);
+            File.Delete(ResolveInside(path, fileName?.Replace("!", @"\")));
+            return Task.CompletedTask;
+        }
+
+        public async Task<string[]> GetAppFiles(string appOwnerName, string appName, int? userId)
+        {
+            var rootAppFolder = GetAppContentFolder(appOwnerName, appName);
+            var list = new List<string>();
+            getFilesRecursively(rootAppFolder);
+
+            return await Task.FromResult(list.ToArray());
+
+            void getFilesRecursively(string rootFolder, string folder = "")
+            {
+                foreach (var f in Directory.GetDirectories(rootFolder))
+                {
+                    var sep = f.LastIndexOf('\\');
+                    var name = f[(sep + 1)..];
+                    getFilesRecursively(Path.Combine(rootFolder, name), (folder + @"\" + name).Trim('\\'));
+                }
+
+                foreach (string filePath in Directory.GetFiles(rootFolder))
+                {
+                    list.Add(filePath.Replace(rootAppFolder + "\\", "").Replace("\\", "!"));
+                }
+            }
+        }
+
+        private string GetAppContentFolder(string appOwnerName, string appName)
+        {
+            var path = ResolveInside(Path.Combine(_rootAppsDir, "apps"), $"{appOwnerName}.{appName}");
+            return path;
+        }
+
+        private static string ResolveInside(string baseFolder, string relativePath)
+        {
+            var basePath = Path.GetFullPath(baseFolder);
+            var fullPath = Path.GetFullPath(Path.Combine(basePath, relativePath));
+            var prefix = basePath.EndsWith(Path.DirectorySeparatorChar) ? basePath : basePath + Path.DirectorySeparatorChar;
+            if (!fullPath.StartsWith(prefix, StringComparison.Ordinal))
+                throw new UnauthorizedAccessException("The path is outside of the allowed folder.");
+            return fullPath;
+        }
+
+        public Task<AppInfo> GetAppInfo(string ownerName, string appName, int? userId)
+        {
+            var apps = JsonSerializer.Deserialize<AppInfo[]>(File.ReadAllText(_appsInfoFileName));
+            var result = apps.FirstOrDefault(a => a.AppOwner.ToLower() == ownerName.ToLower() && a.AppName.ToLower() == appName.ToLower());
+
+            return Task.FromResult(result);
+        }
+
+        public Task<string> GetFileContent(string appOwner, string appName, string fileName, int? userId)
+        {
+            var appContentFolder = GetAppContentFolder(appOwner, appName);
+            var result = File.ReadAllText(ResolveInside(appContentFolder, fileName?.Replace("!", @"\")));
+            return Task.FromResult(result);
+        }
+
+        public async Task<AppInfo[]> GetMyApps(int userId)
+        {
+            var apps = JsonSerializer.Deserialize<AppInfo[]>(File.ReadAllText(_appsInfoFileName));
+            return await Task.FromResult(apps);
+        }
+
+        public Task SaveAppInfo(string appOwner, string appName, AppInfo appInfo, int userId)
+        {
+            appInfo.PublicAccess = AppAccessLevels.TopManager;
+            appInfo.PublicCodeAccess = CodeAppAccessLevels.Admin;
+            appInfo.AccessLevel = AppAccessLevels.TopManager;
+            appInfo.CodeAccessLevel = CodeAppAccessLevels.Admin;
+            var userApps = JsonSerializer.Deserialize<List<AppInfo>>(File.ReadAllText(_appsInfoFileName));
+            userApps.Add(appInfo);
+            File.WriteAllText(_appsInfoFileName, JsonSerializer.Serialize(userApps));
+            var path = GetAppContentFolder(appOwner, appName);
+            EnsureFolder(path);
+            return Task.CompletedTask;
+        }
+
+        public Task SaveFileContent(string appOwnerName, string appName, string fileName, string content, int userId)
+        {
+            var path = GetAppContentFolder(appOwnerName, appName);
+            var fullpath = ResolveInside(path, fileName?.Replace("!",@"\"));
+            var file = new FileInfo(fullpath);
+            EnsureFolder(file.DirectoryName);
+            File.WriteAllText(fullpath, content);
+            return Task.CompletedTask;
+        }
+
+        private string EnsureFolder(string path)
+        {
+            if (!Directory.Exists(path)) Directory.CreateDirectory(path);
+            return path;
+        }
+    }
+}

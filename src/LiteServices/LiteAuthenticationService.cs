@@ -1,0 +1,96 @@
+using TorteVan.Worksheets.WebApi.Models;
+using TorteVan.Worksheets.WebApi.Services;
+using Microsoft.Extensions.Configuration;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.IO;
+
+namespace TorteVan.Worksheets.WebApi.LiteServices
+{
+    public class LiteAuthenticationService : IAuthenticationService
+    {
+        private readonly IConfiguration _configuration;
+        private readonly string _fileName;
+
+        public LiteAuthenticationService(IConfiguration configuration)
+        {
+            _configuration = configuration;
+            _fileName = Path.Combine(configuration["lite-mode-files-path"], "users.json");
+
+            if (!Directory.Exists(Path.Combine(new[] { configuration["lite-mode-files-path"] }))) 
+                    Directory.CreateDirectory(configuration["lite-mode-files-path"]);
+            
+            if (!File.Exists(_fileName)) File.WriteAllText(_fileName, "[]");
+        }
+
+        public Task<UserInfo> GetUserInfo(int userId)
+        {
+            var result = JsonSerializer.Deserialize<List<UserInfoWithPwd>>(File.ReadAllText(_fileName))
+                .FirstOrDefault(u => u.UserId == userId);
+            if (result != null) result.Pwd = null;
+            return Task.FromResult((UserInfo)result);
+        }
+
+        public async Task<LoggedInUserInfo> Login(string userName, string password, string ipAddress)
+        {
+            var user = JsonSerializer.Deserialize<List<UserInfoWithPwd>>(File.ReadAllText(_fileName))
+                .FirstOrDefault(u => u.UserName.ToLower() == userName.ToLower() && u.Pwd == password);
+
+            if (user == null)
+            {
+                return null;
+            }
+
+            user.Pwd = null;
+            
+            var secret = _configuration["JwtConfig:secret"];
+            var expirationInMinutes = double.Parse(_configuration["JwtConfig:expirationInMinutes"]);
+            var token = SecurityService.GenerateSecurityToken(secret, expirationInMinutes, user.UserId, user.UserName);
+            var result = await Task.FromResult(new LoggedInUserInfo
+            {
+                User = user,
+                Token = token,
+            });
+            return result;
+        }
+
+        public Task<bool> CheckPermissions(string appOrSql, string ownerName, string name, int? userId)
+        {
+            return Task.FromResult(true);
+        }
+
+        public async Task<UserInfo> RegisterUser(string firstName, string lastName, string email, string userName, string password,
+            Dictionary<string, object> additionalInfo, string pricingCode, string ipAddress = "0:0")
+        {
+            var users = JsonSerializer.Deserialize<List<UserInfoWithPwd>>(File.ReadAllText(_fileName));
+            var lastId = users.Count > 0 ? users.Max(u => u.UserId) : 1;
+            var user = new UserInfoWithPwd()
+            {
+                UserId = lastId + 1,
+                FirstName = firstName,
+                LastName = lastName,
+                Email = email,
+                UserName = userName,
+                Pwd = password,
+                RegisteredAt = DateTime.Now,
+                AddtionalInfo = additionalInfo,
+            };   
+            
+            users.Add(user);
+
+            File.WriteAllText(_fileName, JsonSerializer.Serialize(users));
+
+            user.Pwd = null;
+            var result = (UserInfo)await Task.FromResult(user);
+            return result;
+        }
+
+        public class UserInfoWithPwd : UserInfo
+        {
+            public string Pwd { get; set; }
+        }
+    }
+}
