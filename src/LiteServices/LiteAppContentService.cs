@@ -37,7 +37,7 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
         public Task DeleteFileContent(string appOwnerName, string appName, string fileName, int userId)
         {
             var path = GetAppContentFolder(appOwnerName, appName);
-            File.Delete(ResolveInside(path, fileName?.Replace("!", @"\")));
+            File.Delete(ResolveAppFile(path, fileName));
             return Task.CompletedTask;
         }
 
@@ -53,14 +53,13 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
             {
                 foreach (var f in Directory.GetDirectories(rootFolder))
                 {
-                    var sep = f.LastIndexOf('\\');
-                    var name = f[(sep + 1)..];
-                    getFilesRecursively(Path.Combine(rootFolder, name), (folder + @"\" + name).Trim('\\'));
+                    var name = Path.GetFileName(f);
+                    getFilesRecursively(Path.Combine(rootFolder, name), Path.Combine(folder, name));
                 }
 
                 foreach (string filePath in Directory.GetFiles(rootFolder))
                 {
-                    list.Add(filePath.Replace(rootAppFolder + "\\", "").Replace("\\", "!"));
+                    list.Add(Path.GetRelativePath(rootAppFolder, filePath).Replace(Path.DirectorySeparatorChar, '!'));
                 }
             }
         }
@@ -81,6 +80,14 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
             return fullPath;
         }
 
+        /// <summary>
+        /// File names use '!' between folders.
+        /// </summary>
+        private static string ResolveAppFile(string appContentFolder, string fileName)
+        {
+            return ResolveInside(appContentFolder, fileName?.Replace('!', Path.DirectorySeparatorChar));
+        }
+
         public Task<AppInfo> GetAppInfo(string ownerName, string appName, int? userId)
         {
             var apps = JsonSerializer.Deserialize<AppInfo[]>(File.ReadAllText(_appsInfoFileName));
@@ -92,7 +99,7 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
         public Task<string> GetFileContent(string appOwner, string appName, string fileName, int? userId)
         {
             var appContentFolder = GetAppContentFolder(appOwner, appName);
-            var result = File.ReadAllText(ResolveInside(appContentFolder, fileName?.Replace("!", @"\")));
+            var result = File.ReadAllText(ResolveAppFile(appContentFolder, fileName));
             return Task.FromResult(result);
         }
 
@@ -119,10 +126,19 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
         public Task SaveFileContent(string appOwnerName, string appName, string fileName, string content, int userId)
         {
             var path = GetAppContentFolder(appOwnerName, appName);
-            var fullpath = ResolveInside(path, fileName?.Replace("!",@"\"));
+            var fullpath = ResolveAppFile(path, fileName);
             var file = new FileInfo(fullpath);
             EnsureFolder(file.DirectoryName);
             File.WriteAllText(fullpath, content);
+            return Task.CompletedTask;
+        }
+
+        public Task RenameFileContent(string appOwnerName, string appName, string name, string newName, int userId)
+        {
+            var path = GetAppContentFolder(appOwnerName, appName);
+            var newFullpath = ResolveAppFile(path, newName);
+            EnsureFolder(new FileInfo(newFullpath).DirectoryName);
+            File.Move(ResolveAppFile(path, name), newFullpath);
             return Task.CompletedTask;
         }
 

@@ -88,6 +88,36 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
             return result;
         }
 
+        public Task<string> ShowAccessToken(int userId)
+        {
+            throw new NotSupportedException("Lite mode has no access tokens.");
+        }
+
+        public Task<string> ResetAccessToken(int userId)
+        {
+            throw new NotSupportedException("Lite mode has no access tokens.");
+        }
+
+        public Task<string> ResetPasswordRequest(string userNameOrEMail, string ipAddress)
+        {
+            throw new NotSupportedException("Lite mode has no password reset.");
+        }
+
+        public Task ResetPassword(string userNameOrEMail, string resetCode, string password, string ipAddress)
+        {
+            throw new NotSupportedException("Lite mode has no password reset.");
+        }
+
+        public Task ActivateAccount(string activationCode, int userId, string ipAddress)
+        {
+            throw new NotSupportedException("Lite mode has no account activation.");
+        }
+
+        public Task<string> ActivateAccountRequest(int userId, string ipAddress)
+        {
+            throw new NotSupportedException("Lite mode has no account activation.");
+        }
+
         public class UserInfoWithPwd : UserInfo
         {
             public string Pwd { get; set; }

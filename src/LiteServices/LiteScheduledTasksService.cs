@@ -12,5 +12,40 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
         {
             return await Task.FromResult(new List<ScheduledTaskInfo>());
         }
+
+        public Task<int> SaveScheduledTask(SaveSchedulledTaskDto taskInfo, int userId)
+        {
+            throw new NotSupportedException("Lite mode has no scheduled tasks.");
+        }
+
+        public Task<int> StartTask(int taskId, string agent, int userId)
+        {
+            throw new NotSupportedException("Lite mode has no scheduled tasks.");
+        }
+
+        public Task<string> EndTask(int scheduledTaskRunId, int status, string resultJsonString, int userId)
+        {
+            throw new NotSupportedException("Lite mode has no scheduled tasks.");
+        }
+
+        public Task DeleteTask(int taskId)
+        {
+            throw new NotSupportedException("Lite mode has no scheduled tasks.");
+        }
+
+        public Task<IList<ScheduledTaskRunLink>> GetTaskRuns(int taskId, string agent, DateTime? startDate)
+        {
+            throw new NotSupportedException("Lite mode has no scheduled tasks.");
+        }
+
+        public Task<ScheduledTaskRun> GetTaskRunDetails(int scheduledTaskRunId)
+        {
+            throw new NotSupportedException("Lite mode has no scheduled tasks.");
+        }
+
+        public Task<ScheduledTaskInfo> GetTaskInfo(int taskId, int userId)
+        {
+            throw new NotSupportedException("Lite mode has no scheduled tasks.");
+        }
     }
 }

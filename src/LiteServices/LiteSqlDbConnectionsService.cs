@@ -42,6 +42,8 @@ public class LiteSqlDbConnectionsService : ISqlDbConnectionsService
         var jsonStr = File.ReadAllText(_fileName);
         var list = JsonSerializer.Deserialize<List<SqlDbConnectionInfo>>(jsonStr);
         var res = list.FirstOrDefault(c => c.ConnectionName == connectionName);
+        if (res == null)
+            return Task.FromResult<SqlDbConnectionInfo>(null);
 
         res.PublicAccess = SqlAccessLevel.Admin;
         res.PublicAccessToCode = SqlAccessLevel.Admin;

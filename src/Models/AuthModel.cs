@@ -1,4 +1,3 @@
-using TorteVan.Worksheets.WebApi.Models.Worksheets;
 using System.Collections.Generic;
 
 namespace TorteVan.Worksheets.WebApi.Models

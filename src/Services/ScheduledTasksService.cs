@@ -194,10 +194,10 @@ namespace TorteVan.Worksheets.WebApi.Services
                 throw new ApplicationException("Incorrect username or email");
 
             // Status 1 means success and -1 means failure. Never suppresses all mail, Success
-            // mails only on status 1, and Failed mails only on status -1. For example, NotifyOn
+            // mails only on status 1, and Fail mails only on status -1. For example, NotifyOn
             // Success with status -1 sends nothing. Any other NotifyOn value sends for every
             // status.
-            if (taskUserDetails.NotifyOn == NotifyOnTasks.Never || (taskUserDetails.NotifyOn == NotifyOnTasks.Success && taskUserDetails.Status != 1) || (taskUserDetails.NotifyOn == NotifyOnTasks.Failed && taskUserDetails.Status != -1))
+            if (taskUserDetails.NotifyOn == NotifyOnTasks.Never || (taskUserDetails.NotifyOn == NotifyOnTasks.Success && taskUserDetails.Status != 1) || (taskUserDetails.NotifyOn == NotifyOnTasks.Fail && taskUserDetails.Status != -1))
                 return "No email sent";
 
             // Every status other than 1, including values besides -1, is labelled "Fail" in the

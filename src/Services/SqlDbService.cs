@@ -209,13 +209,13 @@ namespace TorteVan.Worksheets.WebApi.Services
         }
 
         /// <summary>
-        /// Stored procedure calls only need Execute, while any other command type needs SqlExecute.
+        /// Stored procedure calls only need Read (Read / SP Execute), while any other command type needs SqlExecute.
         /// </summary>
         public async Task<QueryResult> ExecuteSql(string connectionName, ExecuteDto dto, int? userId, QueryResult.ResultTypes resultType)
         {
             var csInfo = await _dbConnectors.GetConnectionString(
                 connectionName, dto.CommandType == CommandType.StoredProcedure
-                                ? SqlAccessLevel.Execute : SqlAccessLevel.SqlExecute, userId, SqlAccessLevel.NoAccess);
+                                ? SqlAccessLevel.Read : SqlAccessLevel.SqlExecute, userId, SqlAccessLevel.NoAccess);
             var result = await _dbService.SqlApi(csInfo.ConnectionString, csInfo.ConnectionType).ExecuteSql(dto, resultType);
             return result;
         }

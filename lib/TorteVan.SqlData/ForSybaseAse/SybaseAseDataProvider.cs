@@ -1,0 +1,17 @@
+using System.Data.Common;
+using AdoNetCore.AseClient;
+
+namespace TorteVan.SqlData.ForSybaseAse
+{
+    public class SybaseAseDataProvider : SqlDataProvider
+    {
+        public SybaseAseDataProvider(string connectionString) : base(connectionString)
+        {
+        }
+
+        protected override DbConnection CreateConnection()
+        {
+            return new AseConnection(ConnectionString);
+        }
+    }
+}

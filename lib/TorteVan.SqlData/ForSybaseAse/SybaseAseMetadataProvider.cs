@@ -1,0 +1,9 @@
+namespace TorteVan.SqlData.ForSybaseAse
+{
+    public class SybaseAseMetadataProvider : SqlMetadataProvider
+    {
+        public SybaseAseMetadataProvider(string connectionString) : base(new SybaseAseDataProvider(connectionString))
+        {
+        }
+    }
+}
