@@ -26,6 +26,31 @@ namespace TorteVan.SqlData
 
         protected abstract DbConnection CreateConnection();
 
+        /// <summary>
+        /// The schema of a name given without one.
+        /// </summary>
+        protected internal abstract string DefaultSchema { get; }
+
+        protected internal virtual string QuoteName(string name)
+        {
+            return "[" + name.Replace("]", "]]") + "]";
+        }
+
+        /// <summary>
+        /// Splits `schema.object`, or `object` in the default schema.
+        /// </summary>
+        protected internal (string SchemaName, string ObjectName) SplitObjectName(string name)
+        {
+            var dot = name.IndexOf('.');
+            return dot < 0 ? (DefaultSchema, name) : (name[..dot], name[(dot + 1)..]);
+        }
+
+        protected internal string QuoteObjectName(string name)
+        {
+            var (schemaName, objectName) = SplitObjectName(name);
+            return QuoteName(schemaName) + "." + QuoteName(objectName);
+        }
+
         public Task<IList<T>> ExecuteReaderAsync<T>(string sql, Func<IDataRecord, T> map, object parameters = null)
         {
             return ExecuteReaderAsync(GetCommandType(sql), sql, map, parameters);

@@ -65,6 +65,18 @@ namespace TorteVan.Worksheets.WebApi.Tests
             };
         }
 
+        /// <summary>
+        /// Registers a user with a saved PostgreSQL connection of the given name, and returns the
+        /// user's client.
+        /// </summary>
+        public async Task<HttpClient> CreateUserWithPostgreSqlConnection(string userName, string connectionName)
+        {
+            var client = await CreateUserClient(userName);
+            var save = await client.PostAsJsonAsync("api/sql/db-connection", PostgreSqlConnection(connectionName));
+            Assert.True(save.IsSuccessStatusCode, await save.Content.ReadAsStringAsync());
+            return client;
+        }
+
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);

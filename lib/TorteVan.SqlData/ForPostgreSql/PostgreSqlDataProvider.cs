@@ -9,6 +9,13 @@ namespace TorteVan.SqlData.ForPostgreSql
         {
         }
 
+        protected internal override string DefaultSchema => "public";
+
+        protected internal override string QuoteName(string name)
+        {
+            return "\"" + name.Replace("\"", "\"\"") + "\"";
+        }
+
         protected override DbConnection CreateConnection()
         {
             return new NpgsqlConnection(ConnectionString);

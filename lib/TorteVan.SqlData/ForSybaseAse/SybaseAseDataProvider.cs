@@ -9,6 +9,8 @@ namespace TorteVan.SqlData.ForSybaseAse
         {
         }
 
+        protected internal override string DefaultSchema => "dbo";
+
         protected override DbConnection CreateConnection()
         {
             return new AseConnection(ConnectionString);
