@@ -87,47 +87,263 @@ namespace TorteVan.SqlData
             ReadOutputValues(command, parameters);
         }
 
-        public virtual Task<QueryResult> QueryData(string tableOrViewName, QueryInfoRequestObject queryInfo,
+        /// <summary>
+        /// Select, FilterString, OrderBy and TablesJoin are SQL fragments as the client writes them;
+        /// FilterParameters are bound as parameters.
+        /// </summary>
+        public async Task<QueryResult> QueryData(string tableOrViewName, QueryInfoRequestObject queryInfo,
             QueryResult.ResultTypes resultType)
         {
-            throw new NotImplementedException();
+            var from = QuoteObjectName(tableOrViewName) + " " + queryInfo.MainTableAlias + " " + queryInfo.TablesJoin;
+            var sql = $"SELECT {TopClause(queryInfo.Skip, queryInfo.Top)}" +
+                      $"{(string.IsNullOrWhiteSpace(queryInfo.Select) ? "*" : queryInfo.Select)} FROM {from}" +
+                      WhereClause(queryInfo.FilterString) +
+                      (string.IsNullOrWhiteSpace(queryInfo.OrderBy) ? "" : " ORDER BY " + queryInfo.OrderBy) +
+                      PagingClause(queryInfo.OrderBy, queryInfo.Skip, queryInfo.Top);
+
+            await using var connection = await OpenConnectionAsync();
+            await using var command = CreateCommand(connection, null, CommandType.Text, sql, queryInfo.FilterParameters);
+            await using var reader = await command.ExecuteReaderAsync();
+            return await ReadResult(reader, resultType, RowsSkippedByReader(queryInfo.Skip));
         }
 
-        public virtual Task<QueryResult> ExecuteSql(ExecuteDto dto, QueryResult.ResultTypes resultType)
+        /// <summary>
+        /// Runs the SQL with the dto's parameters and returns its first result set, empty when it
+        /// has none.
+        /// </summary>
+        public async Task<QueryResult> ExecuteSql(ExecuteDto dto, QueryResult.ResultTypes resultType)
         {
-            throw new NotImplementedException();
+            await using var connection = await OpenConnectionAsync();
+            await using var command = CreateCommand(connection, null, dto.CommandType ?? GetCommandType(dto.Sql), dto.Sql, dto.Parameters);
+            await using var reader = await command.ExecuteReaderAsync();
+            return await ReadResult(reader, resultType, 0);
         }
 
-        public virtual Task<SaveInfo> SaveData(string tableName, SaveDataDto dto, DbObjectInfo dbObjectInfo,
+        /// <summary>
+        /// Updates each row by its primary key, and inserts it when no row has that key.
+        /// </summary>
+        public async Task<SaveInfo> SaveData(string tableName, SaveDataDto dto, DbObjectInfo dbObjectInfo,
             IList<string> primaryKeys)
         {
-            throw new NotImplementedException();
+            var keys = primaryKeys?.Count > 0 ? primaryKeys : dbObjectInfo.PrimaryKeys;
+            var table = QuoteObjectName(tableName);
+            var saveInfo = new SaveInfo();
+            await InTransaction(async (connection, transaction) =>
+            {
+                foreach (var row in GetRows(dto.TableData, dbObjectInfo))
+                {
+                    var keyValues = keys.ToDictionary(k => k, k => row.First(v => string.Equals(v.Key, k, StringComparison.OrdinalIgnoreCase)).Value);
+                    var (keyFilter, keyParameters) = Assignments(keyValues, " AND ", "k");
+                    var count = await ExecuteScalarAsync(connection, transaction, $"SELECT COUNT(*) FROM {table} WHERE {keyFilter}", keyParameters);
+                    if (Convert.ToInt32(count) == 0)
+                    {
+                        await ExecuteNonQueryAsync(connection, transaction, InsertSql(table, row, out var parameters), parameters);
+                        saveInfo.Inserted++;
+                        continue;
+                    }
+
+                    var values = row.Where(v => !keyValues.ContainsKey(v.Key)).ToDictionary(v => v.Key, v => v.Value);
+                    if (values.Count > 0)
+                    {
+                        var (assignments, parameters) = Assignments(values, ", ", "v");
+                        await ExecuteNonQueryAsync(connection, transaction, $"UPDATE {table} SET {assignments} WHERE {keyFilter}",
+                            parameters.Concat(keyParameters).ToDictionary(p => p.Key, p => p.Value));
+                    }
+
+                    saveInfo.Updated++;
+                }
+            });
+            return saveInfo;
         }
 
-        public virtual Task AppendData(string tableName, AppendDataDto dto, DbObjectInfo dbObjectInfo)
+        public async Task AppendData(string tableName, AppendDataDto dto, DbObjectInfo dbObjectInfo)
         {
-            throw new NotImplementedException();
+            var table = QuoteObjectName(tableName);
+            await InTransaction(async (connection, transaction) =>
+            {
+                foreach (var row in GetRows(dto.TableData, dbObjectInfo))
+                {
+                    await ExecuteNonQueryAsync(connection, transaction, InsertSql(table, row, out var parameters), parameters);
+                }
+            });
         }
 
+        /// <summary>
+        /// Loads all rows in one go; an engine whose client has a bulk path overrides this, the
+        /// others insert the rows in one transaction.
+        /// </summary>
         public virtual Task BulkInsert(string tableName, AppendDataDto dto, DbObjectInfo dbObjectInfo)
         {
-            throw new NotImplementedException();
+            return AppendData(tableName, dto, dbObjectInfo);
         }
 
-        public virtual Task<int?> SaveItem(string tableName, Dictionary<string, object> item, DbObjectInfo dbObjectInfo)
+        /// <summary>
+        /// An item whose primary key has a value updates that row; one without is inserted without
+        /// its key, and the key the engine generated is returned.
+        /// </summary>
+        public async Task<int?> SaveItem(string tableName, Dictionary<string, object> item, DbObjectInfo dbObjectInfo)
         {
-            throw new NotImplementedException();
+            var table = QuoteObjectName(tableName);
+            var values = item.ToDictionary(v => v.Key, v => ToFieldValue(v.Value, v.Key, dbObjectInfo));
+            var key = dbObjectInfo.PrimaryKeys[0];
+            var keyValue = values.FirstOrDefault(v => string.Equals(v.Key, key, StringComparison.OrdinalIgnoreCase)).Value;
+            await using var connection = await OpenConnectionAsync();
+            var otherValues = values.Where(v => !string.Equals(v.Key, key, StringComparison.OrdinalIgnoreCase))
+                .ToDictionary(v => v.Key, v => v.Value);
+            if (keyValue == null || keyValue is DBNull)
+            {
+                var sql = ReturnGeneratedKey(InsertSql(table, otherValues, out var parameters), key);
+                return Convert.ToInt32(await ExecuteScalarAsync(connection, null, sql, parameters));
+            }
+
+            var (assignments, updateParameters) = Assignments(otherValues, ", ", "v");
+            await ExecuteNonQueryAsync(connection, null, $"UPDATE {table} SET {assignments} WHERE {QuoteName(key)} = @key",
+                new Dictionary<string, object>(updateParameters) { ["key"] = keyValue });
+            return Convert.ToInt32(keyValue);
         }
 
-        public virtual Task<int> DeleteFrom(string tableName, FilterRequestObject filter, DbObjectInfo dbObjectInfo)
+        public async Task<int> DeleteFrom(string tableName, FilterRequestObject filter, DbObjectInfo dbObjectInfo)
         {
-            throw new NotImplementedException();
+            await using var connection = await OpenConnectionAsync();
+            return await ExecuteNonQueryAsync(connection, null,
+                $"DELETE FROM {QuoteObjectName(tableName)}{WhereClause(filter.FilterString)}", filter.FilterParameters);
         }
 
-        public virtual Task<int> UpdateTable(string tableName, Dictionary<string, object> updateProperties,
+        public async Task<int> UpdateTable(string tableName, Dictionary<string, object> updateProperties,
             FilterRequestObject filter, DbObjectInfo dbObjectInfo)
         {
-            throw new NotImplementedException();
+            var values = updateProperties.ToDictionary(v => v.Key, v => ToFieldValue(v.Value, v.Key, dbObjectInfo));
+            var (assignments, parameters) = Assignments(values, ", ", "sqldata_v");
+            foreach (var parameter in filter.FilterParameters ?? new Dictionary<string, object>())
+            {
+                parameters[parameter.Key] = parameter.Value;
+            }
+
+            await using var connection = await OpenConnectionAsync();
+            return await ExecuteNonQueryAsync(connection, null,
+                $"UPDATE {QuoteObjectName(tableName)} SET {assignments}{WhereClause(filter.FilterString)}", parameters);
+        }
+
+        /// <summary>
+        /// Text put between SELECT and the fields to limit the rows (Sybase's TOP).
+        /// </summary>
+        protected virtual string TopClause(int? skip, int? top)
+        {
+            return "";
+        }
+
+        /// <summary>
+        /// Text put at the end of a query to skip and limit the rows.
+        /// </summary>
+        protected abstract string PagingClause(string orderBy, int? skip, int? top);
+
+        /// <summary>
+        /// Rows that the reader drops where the engine's SQL can't skip them.
+        /// </summary>
+        protected virtual int RowsSkippedByReader(int? skip)
+        {
+            return 0;
+        }
+
+        /// <summary>
+        /// Completes an INSERT so that it returns the generated value of the key field.
+        /// </summary>
+        protected abstract string ReturnGeneratedKey(string insertSql, string keyField);
+
+        /// <summary>
+        /// The rows of a table as field name → value maps, each value typed as its field.
+        /// </summary>
+        protected static IEnumerable<Dictionary<string, object>> GetRows(TableDto table, DbObjectInfo dbObjectInfo)
+        {
+            return table.Rows.Select(row => table.FieldNames.Select((name, i) => (name, i))
+                .ToDictionary(f => f.name, f => ToFieldValue(row[f.i], f.name, dbObjectInfo)));
+        }
+
+        /// <summary>
+        /// A plain value given the type of its field, where the field's data type names one that
+        /// the engine may not convert text into.
+        /// </summary>
+        protected static object ToFieldValue(object value, string fieldName, DbObjectInfo dbObjectInfo)
+        {
+            value = ToDbValue(value);
+            var dataType = dbObjectInfo?.Fields?.FirstOrDefault(f => string.Equals(f.FieldName, fieldName, StringComparison.OrdinalIgnoreCase))
+                ?.DataType?.ToLowerInvariant() ?? "";
+            bool Is(params string[] prefixes) => prefixes.Any(dataType.StartsWith);
+            var type = Is("bool", "bit") ? typeof(bool)
+                : Is("int", "bigint", "smallint", "tinyint") ? typeof(long)
+                : Is("numeric", "decimal", "money", "smallmoney") ? typeof(decimal)
+                : Is("real", "float", "double") ? typeof(double)
+                : Is("date", "timestamp", "smalldatetime") ? typeof(DateTime)
+                : null;
+            return type == null || value is DBNull ? value : SqlHelper.ChangeType(value, type);
+        }
+
+        protected async Task InTransaction(Func<DbConnection, DbTransaction, Task> work)
+        {
+            await using var connection = await OpenConnectionAsync();
+            await using var transaction = await connection.BeginTransactionAsync();
+            await work(connection, transaction);
+            await transaction.CommitAsync();
+        }
+
+        private static async Task<int> ExecuteNonQueryAsync(DbConnection connection, DbTransaction transaction, string sql, object parameters)
+        {
+            await using var command = CreateCommand(connection, transaction, CommandType.Text, sql, parameters);
+            return await command.ExecuteNonQueryAsync();
+        }
+
+        private static async Task<object> ExecuteScalarAsync(DbConnection connection, DbTransaction transaction, string sql, object parameters)
+        {
+            await using var command = CreateCommand(connection, transaction, CommandType.Text, sql, parameters);
+            return await command.ExecuteScalarAsync();
+        }
+
+        private string InsertSql(string table, Dictionary<string, object> values, out Dictionary<string, object> parameters)
+        {
+            var names = values.Keys.Select((_, i) => "v" + i).ToList();
+            parameters = names.Zip(values.Values).ToDictionary(p => p.First, p => p.Second);
+            return $"INSERT INTO {table} ({string.Join(", ", values.Keys.Select(QuoteName))}) " +
+                   $"VALUES ({string.Join(", ", names.Select(n => "@" + n))})";
+        }
+
+        /// <summary>
+        /// `field = @prefixN` for each value, joined by the separator, with the parameters.
+        /// </summary>
+        private (string Sql, Dictionary<string, object> Parameters) Assignments(Dictionary<string, object> values, string separator, string prefix)
+        {
+            var parameters = new Dictionary<string, object>();
+            var sql = string.Join(separator, values.Select((v, i) =>
+            {
+                parameters[prefix + i] = v.Value;
+                return $"{QuoteName(v.Key)} = @{prefix}{i}";
+            }));
+            return (sql, parameters);
+        }
+
+        private static string WhereClause(string filter)
+        {
+            return string.IsNullOrWhiteSpace(filter) ? "" : " WHERE " + filter;
+        }
+
+        private static async Task<QueryResult> ReadResult(DbDataReader reader, QueryResult.ResultTypes resultType, int skip)
+        {
+            var fieldNames = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToList();
+            var rows = new List<object[]>();
+            while (await reader.ReadAsync())
+            {
+                if (skip-- > 0)
+                {
+                    continue;
+                }
+
+                var row = new object[reader.FieldCount];
+                reader.GetValues(row);
+                rows.Add(row.Select(v => v is DBNull ? null : v).ToArray());
+            }
+
+            return resultType == QueryResult.ResultTypes.Items
+                ? new QueryResult { Items = rows.Select(r => fieldNames.Zip(r).ToDictionary(f => f.First, f => f.Second)).ToList() }
+                : new QueryResult { Table = new TableDto { FieldNames = fieldNames, Rows = rows } };
         }
 
         /// <summary>

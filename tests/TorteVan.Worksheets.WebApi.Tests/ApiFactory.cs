@@ -65,18 +65,6 @@ namespace TorteVan.Worksheets.WebApi.Tests
             };
         }
 
-        /// <summary>
-        /// Registers a user with a saved PostgreSQL connection of the given name, and returns the
-        /// user's client.
-        /// </summary>
-        public async Task<HttpClient> CreateUserWithPostgreSqlConnection(string userName, string connectionName)
-        {
-            var client = await CreateUserClient(userName);
-            var save = await client.PostAsJsonAsync("api/sql/db-connection", PostgreSqlConnection(connectionName));
-            Assert.True(save.IsSuccessStatusCode, await save.Content.ReadAsStringAsync());
-            return client;
-        }
-
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
@@ -84,6 +72,36 @@ namespace TorteVan.Worksheets.WebApi.Tests
             {
                 Directory.Delete(_liteFolder, true);
             }
+        }
+    }
+
+    /// <summary>
+    /// Tests of the SQL routes: before each test, a new user with a saved PostgreSQL connection.
+    /// </summary>
+    public abstract class PostgreSqlRoutesTests : IClassFixture<ApiFactory>, IAsyncLifetime
+    {
+        private readonly string _connectionName;
+
+        protected PostgreSqlRoutesTests(ApiFactory factory, string connectionName)
+        {
+            Factory = factory;
+            _connectionName = connectionName;
+        }
+
+        protected ApiFactory Factory { get; }
+
+        protected HttpClient Client { get; private set; }
+
+        public virtual async Task InitializeAsync()
+        {
+            Client = await Factory.CreateUserClient("user" + Guid.NewGuid().ToString("N")[..8]);
+            var save = await Client.PostAsJsonAsync("api/sql/db-connection", ApiFactory.PostgreSqlConnection(_connectionName));
+            Assert.True(save.IsSuccessStatusCode, await save.Content.ReadAsStringAsync());
+        }
+
+        public Task DisposeAsync()
+        {
+            return Task.CompletedTask;
         }
     }
 }

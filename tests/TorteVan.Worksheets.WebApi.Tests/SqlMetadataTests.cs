@@ -11,33 +11,24 @@ namespace TorteVan.Worksheets.WebApi.Tests
     /// <summary>
     /// Database objects on the local PostgreSQL, through the metadata routes.
     /// </summary>
-    public class SqlMetadataTests : IClassFixture<ApiFactory>, IAsyncLifetime
+    public class SqlMetadataTests : PostgreSqlRoutesTests
     {
-        private readonly ApiFactory _factory;
-        private HttpClient _client;
-
-        public SqlMetadataTests(ApiFactory factory)
+        public SqlMetadataTests(ApiFactory factory) : base(factory, "pgmeta")
         {
-            _factory = factory;
         }
 
-        public async Task InitializeAsync()
+        public override async Task InitializeAsync()
         {
-            _client = await _factory.CreateUserWithPostgreSqlConnection("meta" + System.Guid.NewGuid().ToString("N")[..8], "pgmeta");
+            await base.InitializeAsync();
             foreach (var name in new[] { "meta_item_names", "meta_item_count", "meta_items", "meta_dropped" })
             {
-                await _client.DeleteAsync("sql-data-api/pgmeta/metadata/public." + name);
+                await Client.DeleteAsync("sql-data-api/pgmeta/metadata/public." + name);
             }
-        }
-
-        public Task DisposeAsync()
-        {
-            return Task.CompletedTask;
         }
 
         private Task<HttpResponseMessage> SaveTable(string name, params object[] fields)
         {
-            return _client.PostAsJsonAsync("sql-data-api/pgmeta/metadata/public." + name,
+            return Client.PostAsJsonAsync("sql-data-api/pgmeta/metadata/public." + name,
                 new { schemaName = "public", objectName = name, objectType = "Table", fields, primaryKeys = new[] { "id" } });
         }
 
@@ -51,7 +42,7 @@ namespace TorteVan.Worksheets.WebApi.Tests
             var altered = await SaveTable("meta_items", IdField, new { fieldName = "price", dataType = "numeric(10,2)", isNullable = false });
             Assert.True(altered.IsSuccessStatusCode, await altered.Content.ReadAsStringAsync());
 
-            var table = await _client.GetFromJsonAsync<JsonElement>(
+            var table = await Client.GetFromJsonAsync<JsonElement>(
                 "sql-data-api/pgmeta/metadata/public.meta_items?loadingOptions=fields,extendedProperties,indexes");
             var fields = table.GetProperty("fields").EnumerateArray().ToArray();
             Assert.Equal(new[] { "id", "title", "price" }, fields.Select(f => f.GetProperty("fieldName").GetString()));
@@ -69,23 +60,23 @@ namespace TorteVan.Worksheets.WebApi.Tests
         public async Task ViewAndFunctionKeepTheirSqlTextAndParameters()
         {
             await SaveTable("meta_items", IdField, new { fieldName = "title", dataType = "varchar(40)", isNullable = true });
-            var view = await _client.PostAsJsonAsync("sql-data-api/pgmeta/metadata/public.meta_item_names", new
+            var view = await Client.PostAsJsonAsync("sql-data-api/pgmeta/metadata/public.meta_item_names", new
             {
                 schemaName = "public", objectName = "meta_item_names", objectType = "View",
                 sqlText = "CREATE VIEW public.meta_item_names AS SELECT id, title FROM public.meta_items"
             });
             Assert.True(view.IsSuccessStatusCode, await view.Content.ReadAsStringAsync());
-            var function = await _client.PostAsJsonAsync("sql-data-api/pgmeta/metadata/public.meta_item_count", new
+            var function = await Client.PostAsJsonAsync("sql-data-api/pgmeta/metadata/public.meta_item_count", new
             {
                 schemaName = "public", objectName = "meta_item_count", objectType = "Function",
                 sqlText = "CREATE FUNCTION public.meta_item_count(min_id integer) RETURNS bigint LANGUAGE sql AS $$ SELECT count(*) FROM public.meta_items WHERE id >= min_id $$"
             });
             Assert.True(function.IsSuccessStatusCode, await function.Content.ReadAsStringAsync());
 
-            var viewInfo = await _client.GetFromJsonAsync<JsonElement>("sql-data-api/pgmeta/metadata/meta_item_names?loadingOptions=fields,sqlText");
+            var viewInfo = await Client.GetFromJsonAsync<JsonElement>("sql-data-api/pgmeta/metadata/meta_item_names?loadingOptions=fields,sqlText");
             Assert.Equal("View", viewInfo.GetProperty("objectType").GetString());
             Assert.Contains("meta_items", viewInfo.GetProperty("sqlText").GetString());
-            var functionInfo = await _client.GetFromJsonAsync<JsonElement>("sql-data-api/pgmeta/metadata/public.meta_item_count?loadingOptions=sqlText,params");
+            var functionInfo = await Client.GetFromJsonAsync<JsonElement>("sql-data-api/pgmeta/metadata/public.meta_item_count?loadingOptions=sqlText,params");
             Assert.Contains("count(*)", functionInfo.GetProperty("sqlText").GetString());
             var parameter = Assert.Single(functionInfo.GetProperty("parameters").EnumerateArray());
             Assert.Equal("min_id", parameter.GetProperty("parameterName").GetString());
@@ -97,14 +88,14 @@ namespace TorteVan.Worksheets.WebApi.Tests
         {
             await SaveTable("meta_items", IdField);
 
-            var links = await _client.GetFromJsonAsync<JsonElement[]>("sql-data-api/pgmeta/metadata-db-objects");
+            var links = await Client.GetFromJsonAsync<JsonElement[]>("sql-data-api/pgmeta/metadata-db-objects");
             Assert.Contains(links, l => l.GetProperty("objectName").GetString() == "meta_items" && l.GetProperty("objectType").GetString() == "Table");
 
-            var found = await _client.GetFromJsonAsync<JsonElement[]>("api/sql/db-objects-search/TA_ITE");
+            var found = await Client.GetFromJsonAsync<JsonElement[]>("api/sql/db-objects-search/TA_ITE");
             Assert.Contains(found, l => l.GetProperty("objectName").GetString() == "meta_items" && l.GetProperty("connectionName").GetString() == "pgmeta");
             Assert.DoesNotContain(found, l => l.GetProperty("objectName").GetString() == "orders");
 
-            var search = await _client.PostAsJsonAsync("api/app-definitions/search", new { searchText = "ta_ite" });
+            var search = await Client.PostAsJsonAsync("api/app-definitions/search", new { searchText = "ta_ite" });
             var items = await search.Content.ReadFromJsonAsync<JsonElement[]>();
             Assert.Contains(items, i => i.GetProperty("name").GetString() == "public.meta_items" && i.GetProperty("folder").GetString() == "Table");
         }
@@ -113,11 +104,11 @@ namespace TorteVan.Worksheets.WebApi.Tests
         public async Task DroppedTableIsGone()
         {
             await SaveTable("meta_dropped", IdField);
-            Assert.True((await _client.DeleteAsync("sql-data-api/pgmeta/metadata/public.meta_dropped")).IsSuccessStatusCode);
+            Assert.True((await Client.DeleteAsync("sql-data-api/pgmeta/metadata/public.meta_dropped")).IsSuccessStatusCode);
 
-            var read = await _client.GetAsync("sql-data-api/pgmeta/metadata/public.meta_dropped?loadingOptions=fields");
+            var read = await Client.GetAsync("sql-data-api/pgmeta/metadata/public.meta_dropped?loadingOptions=fields");
             Assert.Equal(HttpStatusCode.NoContent, read.StatusCode);
-            var dropAgain = await _client.DeleteAsync("sql-data-api/pgmeta/metadata/public.meta_dropped");
+            var dropAgain = await Client.DeleteAsync("sql-data-api/pgmeta/metadata/public.meta_dropped");
             Assert.Equal("public.meta_dropped doesn't exist.", await dropAgain.Content.ReadAsStringAsync());
         }
 
@@ -128,7 +119,7 @@ namespace TorteVan.Worksheets.WebApi.Tests
             Assert.Contains("Forbidden symbols found", await forbidden.Content.ReadAsStringAsync());
             var duplicate = await SaveTable("meta_bad", IdField, new { fieldName = "ID", dataType = "integer" });
             Assert.Equal("Field Names are not uniques", await duplicate.Content.ReadAsStringAsync());
-            var view = await _client.PostAsJsonAsync("sql-data-api/pgmeta/metadata/public.meta_bad_view",
+            var view = await Client.PostAsJsonAsync("sql-data-api/pgmeta/metadata/public.meta_bad_view",
                 new { schemaName = "public", objectName = "meta_bad_view", objectType = "View" });
             Assert.Equal("SqlText must be provided", await view.Content.ReadAsStringAsync());
         }

@@ -15,5 +15,25 @@ namespace TorteVan.SqlData.ForSybaseAse
         {
             return new AseConnection(ConnectionString);
         }
+
+        protected override string TopClause(int? skip, int? top)
+        {
+            return top.HasValue ? $"TOP {skip.GetValueOrDefault() + top} " : "";
+        }
+
+        protected override string PagingClause(string orderBy, int? skip, int? top)
+        {
+            return "";
+        }
+
+        protected override int RowsSkippedByReader(int? skip)
+        {
+            return skip.GetValueOrDefault();
+        }
+
+        protected override string ReturnGeneratedKey(string insertSql, string keyField)
+        {
+            return insertSql + " SELECT @@identity";
+        }
     }
 }
