@@ -132,7 +132,8 @@ namespace TorteVan.SqlData
             {
                 foreach (var row in GetRows(dto.TableData, dbObjectInfo))
                 {
-                    var keyValues = keys.ToDictionary(k => k, k => row.First(v => string.Equals(v.Key, k, StringComparison.OrdinalIgnoreCase)).Value);
+                    var keyValues = keys.Select(k => row.First(v => string.Equals(v.Key, k, StringComparison.OrdinalIgnoreCase)))
+                        .ToDictionary(v => v.Key, v => v.Value);
                     var (keyFilter, keyParameters) = Assignments(keyValues, " AND ", "k");
                     var count = await ExecuteScalarAsync(connection, transaction, $"SELECT COUNT(*) FROM {table} WHERE {keyFilter}", keyParameters);
                     if (Convert.ToInt32(count) == 0)
@@ -263,7 +264,7 @@ namespace TorteVan.SqlData
         /// A plain value given the type of its field, where the field's data type names one that
         /// the engine may not convert text into.
         /// </summary>
-        protected static object ToFieldValue(object value, string fieldName, DbObjectInfo dbObjectInfo)
+        private static object ToFieldValue(object value, string fieldName, DbObjectInfo dbObjectInfo)
         {
             value = ToDbValue(value);
             var dataType = dbObjectInfo?.Fields?.FirstOrDefault(f => string.Equals(f.FieldName, fieldName, StringComparison.OrdinalIgnoreCase))
@@ -278,7 +279,7 @@ namespace TorteVan.SqlData
             return type == null || value is DBNull ? value : SqlHelper.ChangeType(value, type);
         }
 
-        protected async Task InTransaction(Func<DbConnection, DbTransaction, Task> work)
+        private async Task InTransaction(Func<DbConnection, DbTransaction, Task> work)
         {
             await using var connection = await OpenConnectionAsync();
             await using var transaction = await connection.BeginTransactionAsync();

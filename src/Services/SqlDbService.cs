@@ -209,7 +209,8 @@ namespace TorteVan.Worksheets.WebApi.Services
         }
 
         /// <summary>
-        /// Stored procedure calls only need Read (Read / SP Execute), while any other command type needs SqlExecute.
+        /// Stored procedure calls only need Read ("Read / SP Execute"), while any other command
+        /// type needs SqlExecute.
         /// </summary>
         public async Task<QueryResult> ExecuteSql(string connectionName, ExecuteDto dto, int? userId, QueryResult.ResultTypes resultType)
         {
