@@ -392,8 +392,7 @@ namespace TorteVan.SqlData
                 return map.Select(p => (p.Key, p.Value, ParameterDirection.Input));
             }
 
-            return GetProperties(parameters).Select(p => (p.Name, p.GetValue(parameters),
-                p.GetCustomAttribute<SqlParameterAttribute>()?.Direction ?? ParameterDirection.Input));
+            return GetProperties(parameters).Select(p => (p.Name, p.GetValue(parameters), DirectionOf(p)));
         }
 
         private static PropertyInfo[] GetProperties(object parameters)
@@ -401,19 +400,18 @@ namespace TorteVan.SqlData
             return parameters?.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance) ?? Array.Empty<PropertyInfo>();
         }
 
+        private static ParameterDirection DirectionOf(PropertyInfo property)
+        {
+            return property.GetCustomAttribute<SqlParameterAttribute>()?.Direction ?? ParameterDirection.Input;
+        }
+
         /// <summary>
         /// Copies the values of output parameters back into the properties marked as such.
         /// </summary>
         private static void ReadOutputValues(DbCommand command, object parameters)
         {
-            foreach (var property in GetProperties(parameters))
+            foreach (var property in GetProperties(parameters).Where(p => DirectionOf(p) != ParameterDirection.Input))
             {
-                var direction = property.GetCustomAttribute<SqlParameterAttribute>()?.Direction ?? ParameterDirection.Input;
-                if (direction == ParameterDirection.Input)
-                {
-                    continue;
-                }
-
                 property.SetValue(parameters, SqlHelper.ChangeType(command.Parameters["@" + property.Name].Value, property.PropertyType));
             }
         }
