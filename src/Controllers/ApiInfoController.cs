@@ -25,7 +25,7 @@ namespace TorteVan.Worksheets.WebApi.Controllers
             var fileInfo = new FileInfo(assembly.Location);
             var fileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(assembly.Location);
 
-            var listOptions = true;
+            var listOptions = System.Environment.Is64BitProcess;
             
             return Ok(new
             {

@@ -7,12 +7,14 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 
 namespace TorteVan.Worksheets.WebApi.Controllers
 {
+    [Authorize]
     [ApiController]
     [Route("rest-api-proxy")]
     public class ProxyApiController : ControllerBase
@@ -28,7 +30,7 @@ namespace TorteVan.Worksheets.WebApi.Controllers
         public async Task<ActionResult> Get([FromQuery]string url)
         {
             var (uri, path) = SplitUrl(url);
-            var client = CreateHttpClient(uri);
+            using var client = CreateHttpClient(uri);
             try
             {
                 using (var response = await client.GetAsync(path))
@@ -57,6 +59,12 @@ namespace TorteVan.Worksheets.WebApi.Controllers
             var result = new List<ContentInfo>();
             try
             {
+                var scheme = new Uri(url).Scheme;
+                if (scheme != Uri.UriSchemeHttp && scheme != Uri.UriSchemeHttps)
+                {
+                    return BadRequest("Only http and https addresses can be downloaded");
+                }
+
                 using (var webClient = new WebClient())
                 using (var stream = webClient.OpenRead(url))
                 {
@@ -83,7 +91,7 @@ namespace TorteVan.Worksheets.WebApi.Controllers
         public async Task<ActionResult> Post([FromQuery] string url, [FromBody]object payload)
         {
             var (uri, path) = SplitUrl(url);
-            var client = CreateHttpClient(uri);
+            using var client = CreateHttpClient(uri);
             try
             {
                 var content = payload is string || payload == null
@@ -109,7 +117,7 @@ namespace TorteVan.Worksheets.WebApi.Controllers
         public async Task<ActionResult> Put([FromQuery] string url, [FromBody] object payload)
         {
             var (uri, path) = SplitUrl(url);
-            var client = CreateHttpClient(uri);
+            using var client = CreateHttpClient(uri);
             try
             {
                 var content = payload is string || payload == null
@@ -134,7 +142,7 @@ namespace TorteVan.Worksheets.WebApi.Controllers
         public async Task<ActionResult> Delete([FromQuery] string url)
         {
             var (uri, path) = SplitUrl(url);
-            var client = CreateHttpClient(uri);
+            using var client = CreateHttpClient(uri);
             try
             {
                 using (var response = await client.DeleteAsync(path))

@@ -95,7 +95,7 @@ namespace TorteVan.Worksheets.WebApi.Controllers
         public async Task<ActionResult<QueryResult>> ExecuteSql(string connectionName, [FromBody] ExecuteDto dto,
             [FromQuery(Name = "$accessToken")] string accessToken, [FromQuery(Name = "$output")] string outputParam)
         {
-            var loggedUser = this.GetCurrentUser();
+            var loggedUser = await GetUser(accessToken);
             var userId = loggedUser?.UserId;
             dto.CommandType ??= dto.Sql.IndexOf(' ') > 0 ? System.Data.CommandType.Text : System.Data.CommandType.StoredProcedure;
             if (loggedUser == null && dto.CommandType != System.Data.CommandType.StoredProcedure) // allow execute stored procedures only anonymous
@@ -289,9 +289,9 @@ namespace TorteVan.Worksheets.WebApi.Controllers
             if (tableLoadingOptions.Contains("params") || tableLoadingOptions.Contains("parameters"))
                 loadingOptionsList.Add(TableLoadingOptions.Parameters);
 
-            var dbObjectInfo = await _sqlDbService.GetDbObjectInfo(connectionName, dbObject, loadingOptionsList, loggedUser.UserId);
             try
             {
+                var dbObjectInfo = await _sqlDbService.GetDbObjectInfo(connectionName, dbObject, loadingOptionsList, loggedUser.UserId);
                 return Ok(dbObjectInfo);
             }
             catch (Exception e)
@@ -345,7 +345,7 @@ namespace TorteVan.Worksheets.WebApi.Controllers
                     return BadRequest("Fields are not provided");
                 }
 
-                if (dbObjectInfo.Fields.Count != dbObjectInfo.Fields.Select(f=>f.FieldName.ToLower()).Distinct().Count())
+                if (dbObjectInfo.Fields.Count != dbObjectInfo.Fields.Select(f=>f.FieldName?.ToLower()).Distinct().Count())
                 {
                     return BadRequest("Field Names are not uniques");
                 }

@@ -80,7 +80,7 @@ namespace TorteVan.Worksheets.WebApi.Controllers
                 var time = await _sqlDbService.TestSqlConnectionString(connectorInfo, user.UserId);
                 // The timestamp is formatted as text so clients get a fixed shape instead of a
                 // serialized DateTime.
-                return Ok(new {timeStamp = time.ToString("yyyy-MM-dd HH:mm.sss")});
+                return Ok(new {timeStamp = time.ToString("yyyy-MM-dd HH:mm:ss")});
             }
             catch (SqlException ex)
             {

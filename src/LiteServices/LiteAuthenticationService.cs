@@ -4,6 +4,8 @@ using Microsoft.Extensions.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.IO;
@@ -37,7 +39,7 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
         public async Task<LoggedInUserInfo> Login(string userName, string password, string ipAddress)
         {
             var user = JsonSerializer.Deserialize<List<UserInfoWithPwd>>(File.ReadAllText(_fileName))
-                .FirstOrDefault(u => u.UserName.ToLower() == userName.ToLower() && u.Pwd == password);
+                .FirstOrDefault(u => u.UserName.ToLower() == userName.ToLower() && PasswordMatches(u.Pwd, password));
 
             if (user == null)
             {
@@ -74,7 +76,7 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
                 LastName = lastName,
                 Email = email,
                 UserName = userName,
-                Pwd = password,
+                Pwd = HashPassword(password, RandomNumberGenerator.GetBytes(16)),
                 RegisteredAt = DateTime.Now,
                 AddtionalInfo = additionalInfo,
             };   
@@ -116,6 +118,31 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
         public Task<string> ActivateAccountRequest(int userId, string ipAddress)
         {
             throw new NotSupportedException("Lite mode has no account activation.");
+        }
+
+        /// <summary>
+        /// Salted PBKDF2 (SHA-256) of the password, kept as "pbkdf2:{salt}:{hash}" in base64.
+        /// </summary>
+        private static string HashPassword(string password, byte[] salt)
+        {
+            var hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, 100000, HashAlgorithmName.SHA256, 32);
+            return $"pbkdf2:{Convert.ToBase64String(salt)}:{Convert.ToBase64String(hash)}";
+        }
+
+        /// <summary>
+        /// A stored value without the "pbkdf2:" prefix was written before passwords were hashed,
+        /// and is compared as it stands.
+        /// </summary>
+        private static bool PasswordMatches(string storedPwd, string password)
+        {
+            if (storedPwd == null || !storedPwd.StartsWith("pbkdf2:"))
+            {
+                return storedPwd == password;
+            }
+
+            var salt = Convert.FromBase64String(storedPwd.Split(':')[1]);
+            return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(HashPassword(password ?? "", salt)),
+                                                           Encoding.UTF8.GetBytes(storedPwd));
         }
 
         public class UserInfoWithPwd : UserInfo

@@ -101,7 +101,7 @@ namespace TorteVan.Worksheets.WebApi.Services
 
         private async Task<bool> SendEMailViaSmtp(string to, string subject, string plainText, string html)
         {
-            var smtp = new SmtpClient();
+            using var smtp = new SmtpClient();
             smtp.Host = _smtpHost;
             if (_smtpPort.HasValue)
                 smtp.Port = _smtpPort.Value;
@@ -109,7 +109,7 @@ namespace TorteVan.Worksheets.WebApi.Services
             smtp.Credentials = new NetworkCredential(_smtpNetworkCredentialUser, _smtpNetworkCredentialPassword);
             var from = new MailAddress(_supportEMail, string.Empty, Encoding.UTF8);
             var toMailAddress = new MailAddress(to);
-            var mailMessage = new MailMessage(from, toMailAddress);
+            using var mailMessage = new MailMessage(from, toMailAddress);
             mailMessage.Subject = subject;
             // SMTP sends a single body, HTML when present and plain text otherwise, never both
             // parts.

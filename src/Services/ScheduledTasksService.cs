@@ -88,9 +88,10 @@ namespace TorteVan.Worksheets.WebApi.Services
             // their raw text; a nested object, for example, comes back as its JSON.
             var info = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string,object>>(resultJsonString);
             // "error" takes precedence over "result". For example, {"error":"timeout","result":5}
-            // stores "timeout". Neither key present stores an empty string.
-            string result = info.ContainsKey("error") ? info["error"].ToString() : (info.ContainsKey("result") ? info["result"].ToString() : "");
-            string log = info.ContainsKey("log") ? info["log"].ToString() : "";
+            // stores "timeout". A key that is missing or JSON null counts as absent, and neither
+            // present stores an empty string.
+            string result = (info.GetValueOrDefault("error") ?? info.GetValueOrDefault("result"))?.ToString() ?? "";
+            string log = info.GetValueOrDefault("log")?.ToString() ?? "";
 
             string spName = "def.endScheduledTask";
             // The run is recorded before the owner lookup and email. A failure in either of those

@@ -40,8 +40,8 @@ namespace TorteVan.Worksheets.WebApi.Services
         {
             _configuration = configuration;
             _dbService = dbService;
-            // A missing setting reads as 0, which makes cached access-token lookups expire at
-            // once, so every validation goes to the database.
+            // A missing setting reads as 0, which leaves access-token lookups uncached, so every
+            // validation goes to the database.
             _permissionsCacheExpirationInSeconds = _configuration.GetValue<double>("permissionsCacheExpirationInSeconds");
             _emailService = emailService;
         }
@@ -210,7 +210,10 @@ namespace TorteVan.Worksheets.WebApi.Services
             // whole expiry window without a new query. A token issued by ResetAccessToken during
             // that window stays rejected until the entry expires, and a replaced token keeps
             // validating from cache until then.
-            _cache.Set(cacheKey, user, TimeSpan.FromSeconds(_permissionsCacheExpirationInSeconds));
+            if (_permissionsCacheExpirationInSeconds > 0)
+            {
+                _cache.Set(cacheKey, user, TimeSpan.FromSeconds(_permissionsCacheExpirationInSeconds));
+            }
 
             return user;
         }

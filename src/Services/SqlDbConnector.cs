@@ -33,7 +33,7 @@ public class SqlDbConnector
 
         result = await _sqlDbConnectionsService.GetDbConnection(connectionName, connectionLevel, userId);
 
-        if (result != null)
+        if (result != null && _permissionsCacheExpirationInSeconds > 0)
             _cache.Set(cacheKey, result, TimeSpan.FromSeconds(_permissionsCacheExpirationInSeconds));
 
         return result;

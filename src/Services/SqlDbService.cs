@@ -265,11 +265,24 @@ namespace TorteVan.Worksheets.WebApi.Services
                 dbObjectInfo.SqlText = dbObjectInfo.SqlText.Replace(srcTokens[1] + ".", tgtTokens[1] + ".");
             }
 
-            // The target object is dropped before it is saved, so a failure in SaveDbObject leaves
-            // the target without the object.
-            await DeleteDbObjectName(tgtTokens[0], tgtTokens[1] + "." + tgtTokens[2], userId);
-            // saving target connector and table name
-            await SaveDbObject(tgtTokens[0], tgtTokens[1] + "." + tgtTokens[2], dbObjectInfo, userId);
+            // An existing target object is dropped before it is saved; when SaveDbObject fails,
+            // the target's former definition is saved back before the error is passed on.
+            var existingTarget = await GetDbObjectInfoInternal(tgtTokens[0], tgtTokens[1] + "." + tgtTokens[2],
+                new[] { TableLoadingOptions.LoadSchemaInfo, TableLoadingOptions.LoadSqlText }, userId);
+            if (existingTarget != null)
+            {
+                await DeleteDbObjectName(tgtTokens[0], tgtTokens[1] + "." + tgtTokens[2], userId);
+            }
+            try
+            {
+                // saving target connector and table name
+                await SaveDbObject(tgtTokens[0], tgtTokens[1] + "." + tgtTokens[2], dbObjectInfo, userId);
+            }
+            catch (Exception) when (existingTarget != null)
+            {
+                await SaveDbObject(tgtTokens[0], tgtTokens[1] + "." + tgtTokens[2], existingTarget, userId);
+                throw;
+            }
             return true;
         }
 
@@ -306,6 +319,10 @@ namespace TorteVan.Worksheets.WebApi.Services
             // get TableInfo
             var objInfo = await
                 GetDbObjectInfoInternal(srcConnection, srcTableName, new[] { TableLoadingOptions.LoadExtendedProperties, TableLoadingOptions.LoadSchemaInfo, }, userId);
+            if (objInfo == null)
+            {
+                throw new UiFriendlyException($"Table {srcTableName} doesn't exists or you don't have enough permissions to access it.");
+            }
             // Replace connector and name
             objInfo.SchemaName = tgtTokens[1];
             objInfo.ObjectName = tgtTokens[2];

@@ -1,10 +1,13 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace TorteVan.Worksheets.WebApi.Tests
@@ -54,6 +57,8 @@ namespace TorteVan.Worksheets.WebApi.Tests
 
             var wrong = await client.PostAsJsonAsync("authentication/authenticate", new { username = "carol", password = "wrong" });
             Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
+            var usersFile = Path.Combine(_factory.Services.GetRequiredService<IConfiguration>()["lite-mode-files-path"], "users.json");
+            Assert.DoesNotContain("\"secret\"", File.ReadAllText(usersFile));
 
             var anonymous = await _factory.CreateClient().GetAsync("authentication/user");
             Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);

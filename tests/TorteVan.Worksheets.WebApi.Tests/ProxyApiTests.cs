@@ -73,8 +73,11 @@ namespace TorteVan.Worksheets.WebApi.Tests
         [Fact]
         public async Task ProxiesFourVerbsAndExtractsZip()
         {
-            var client = _factory.CreateClient();
+            var client = await _factory.CreateUserClient("proxy");
             var url = Uri.EscapeDataString(_baseUrl + "items?id=7");
+            var anonymous = _factory.CreateClient();
+            Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("rest-api-proxy?url=" + url)).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("rest-api-proxy/download-and-extract?url=" + url)).StatusCode);
 
             Assert.Equal("GET /items?id=7", await client.GetStringAsync("rest-api-proxy?url=" + url));
             var post = await client.PostAsJsonAsync("rest-api-proxy?url=" + url, new { name = "x" });

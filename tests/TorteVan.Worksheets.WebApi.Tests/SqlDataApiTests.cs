@@ -1,9 +1,12 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
 using Xunit;
 
 namespace TorteVan.Worksheets.WebApi.Tests
@@ -70,6 +73,13 @@ namespace TorteVan.Worksheets.WebApi.Tests
             var row = Assert.Single(joined.GetProperty("items").EnumerateArray());
             Assert.Equal("pear", row.GetProperty("name").GetString());
             Assert.Equal(7.25m, row.GetProperty("other_price").GetDecimal());
+
+            // A cache expiry of 0, as when the setting is missing, leaves connections uncached.
+            using var uncachedFactory = Factory.WithWebHostBuilder(b => b.ConfigureAppConfiguration(c =>
+                c.AddInMemoryCollection(new Dictionary<string, string> { ["permissionsCacheExpirationInSeconds"] = "0" })));
+            var uncached = uncachedFactory.CreateClient();
+            uncached.DefaultRequestHeaders.Authorization = Client.DefaultRequestHeaders.Authorization;
+            await Ok(uncached.GetAsync("sql-data-api/pgdata/query/data_products?$top=1"));
         }
 
         [Fact]

@@ -1,9 +1,12 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using TorteVan.Worksheets.WebApi.Services;
 using Xunit;
 
 namespace TorteVan.Worksheets.WebApi.Tests
@@ -81,6 +84,30 @@ namespace TorteVan.Worksheets.WebApi.Tests
             var parameter = Assert.Single(functionInfo.GetProperty("parameters").EnumerateArray());
             Assert.Equal("min_id", parameter.GetProperty("parameterName").GetString());
             Assert.Equal("IN", parameter.GetProperty("direction").GetString());
+        }
+
+        [Fact]
+        public async Task ViewCopyToAnotherSchemaKeepsTheTargetWhenItFails()
+        {
+            var setup = await Client.PostAsJsonAsync("sql-data-api/pgmeta/execute", new
+            {
+                sql = "DROP SCHEMA IF EXISTS meta_src CASCADE; DROP SCHEMA IF EXISTS meta_tgt CASCADE; CREATE SCHEMA meta_src; CREATE SCHEMA meta_tgt; " +
+                      "CREATE TABLE meta_src.items (id integer); CREATE VIEW meta_src.item_ids AS SELECT id FROM meta_src.items; " +
+                      "CREATE VIEW meta_tgt.item_ids AS SELECT 1 AS kept"
+            });
+            Assert.True(setup.IsSuccessStatusCode, await setup.Content.ReadAsStringAsync());
+            var userId = (await Client.GetFromJsonAsync<JsonElement>("authentication/user")).GetProperty("userId").GetInt32();
+            var service = Factory.Services.GetRequiredService<SqlDbService>();
+
+            // meta_tgt has no items table, so the copied view can't be made there.
+            await Assert.ThrowsAnyAsync<Exception>(() => service.CopyViewOrProcedure("pgmeta.meta_src.item_ids", "pgmeta.meta_tgt.item_ids", true, userId));
+            var kept = await Client.GetFromJsonAsync<JsonElement>("sql-data-api/pgmeta/metadata/meta_tgt.item_ids?loadingOptions=sqlText");
+            Assert.Contains("kept", kept.GetProperty("sqlText").GetString());
+
+            await Client.PostAsJsonAsync("sql-data-api/pgmeta/execute", new { sql = "CREATE TABLE meta_tgt.items (id integer); DROP VIEW meta_tgt.item_ids" });
+            Assert.True(await service.CopyViewOrProcedure("pgmeta.meta_src.item_ids", "pgmeta.meta_tgt.item_ids", true, userId));
+            var copied = await Client.GetFromJsonAsync<JsonElement>("sql-data-api/pgmeta/metadata/meta_tgt.item_ids?loadingOptions=sqlText");
+            Assert.Contains("meta_tgt.items", copied.GetProperty("sqlText").GetString());
         }
 
         [Fact]
