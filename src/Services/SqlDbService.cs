@@ -267,20 +267,21 @@ namespace TorteVan.Worksheets.WebApi.Services
 
             // An existing target object is dropped before it is saved; when SaveDbObject fails,
             // the target's former definition is saved back before the error is passed on.
-            var existingTarget = await GetDbObjectInfoInternal(tgtTokens[0], tgtTokens[1] + "." + tgtTokens[2],
+            var targetName = tgtTokens[1] + "." + tgtTokens[2];
+            var existingTarget = await GetDbObjectInfoInternal(tgtTokens[0], targetName,
                 new[] { TableLoadingOptions.LoadSchemaInfo, TableLoadingOptions.LoadSqlText }, userId);
             if (existingTarget != null)
             {
-                await DeleteDbObjectName(tgtTokens[0], tgtTokens[1] + "." + tgtTokens[2], userId);
+                await DeleteDbObjectName(tgtTokens[0], targetName, userId);
             }
             try
             {
                 // saving target connector and table name
-                await SaveDbObject(tgtTokens[0], tgtTokens[1] + "." + tgtTokens[2], dbObjectInfo, userId);
+                await SaveDbObject(tgtTokens[0], targetName, dbObjectInfo, userId);
             }
             catch (Exception) when (existingTarget != null)
             {
-                await SaveDbObject(tgtTokens[0], tgtTokens[1] + "." + tgtTokens[2], existingTarget, userId);
+                await SaveDbObject(tgtTokens[0], targetName, existingTarget, userId);
                 throw;
             }
             return true;

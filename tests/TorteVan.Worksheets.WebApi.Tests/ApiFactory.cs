@@ -99,6 +99,16 @@ namespace TorteVan.Worksheets.WebApi.Tests
             Assert.True(save.IsSuccessStatusCode, await save.Content.ReadAsStringAsync());
         }
 
+        /// <summary>
+        /// Runs SQL on the test's connection and returns its rows as items.
+        /// </summary>
+        protected async Task<JsonElement> Execute(string sql, HttpClient client = null)
+        {
+            var response = await (client ?? Client).PostAsJsonAsync($"sql-data-api/{_connectionName}/execute?$output=items", new { sql });
+            Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+            return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("items");
+        }
+
         public Task DisposeAsync()
         {
             return Task.CompletedTask;

@@ -33,13 +33,6 @@ namespace TorteVan.Worksheets.WebApi.Tests
                     AS $$ BEGIN INSERT INTO public.data_products (name) VALUES (p_name) RETURNING id INTO new_id; END $$;");
         }
 
-        private async Task<JsonElement> Execute(string sql, HttpClient client = null)
-        {
-            var response = await (client ?? Client).PostAsJsonAsync("sql-data-api/pgdata/execute?$output=items", new { sql });
-            Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
-            return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("items");
-        }
-
         private async Task<JsonElement[]> Rows(string sql)
         {
             return (await Execute(sql)).EnumerateArray().ToArray();

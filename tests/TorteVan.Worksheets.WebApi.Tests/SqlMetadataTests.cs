@@ -89,13 +89,9 @@ namespace TorteVan.Worksheets.WebApi.Tests
         [Fact]
         public async Task ViewCopyToAnotherSchemaKeepsTheTargetWhenItFails()
         {
-            var setup = await Client.PostAsJsonAsync("sql-data-api/pgmeta/execute", new
-            {
-                sql = "DROP SCHEMA IF EXISTS meta_src CASCADE; DROP SCHEMA IF EXISTS meta_tgt CASCADE; CREATE SCHEMA meta_src; CREATE SCHEMA meta_tgt; " +
-                      "CREATE TABLE meta_src.items (id integer); CREATE VIEW meta_src.item_ids AS SELECT id FROM meta_src.items; " +
-                      "CREATE VIEW meta_tgt.item_ids AS SELECT 1 AS kept"
-            });
-            Assert.True(setup.IsSuccessStatusCode, await setup.Content.ReadAsStringAsync());
+            await Execute("DROP SCHEMA IF EXISTS meta_src CASCADE; DROP SCHEMA IF EXISTS meta_tgt CASCADE; CREATE SCHEMA meta_src; CREATE SCHEMA meta_tgt; " +
+                          "CREATE TABLE meta_src.items (id integer); CREATE VIEW meta_src.item_ids AS SELECT id FROM meta_src.items; " +
+                          "CREATE VIEW meta_tgt.item_ids AS SELECT 1 AS kept");
             var userId = (await Client.GetFromJsonAsync<JsonElement>("authentication/user")).GetProperty("userId").GetInt32();
             var service = Factory.Services.GetRequiredService<SqlDbService>();
 
@@ -104,7 +100,7 @@ namespace TorteVan.Worksheets.WebApi.Tests
             var kept = await Client.GetFromJsonAsync<JsonElement>("sql-data-api/pgmeta/metadata/meta_tgt.item_ids?loadingOptions=sqlText");
             Assert.Contains("kept", kept.GetProperty("sqlText").GetString());
 
-            await Client.PostAsJsonAsync("sql-data-api/pgmeta/execute", new { sql = "CREATE TABLE meta_tgt.items (id integer); DROP VIEW meta_tgt.item_ids" });
+            await Execute("CREATE TABLE meta_tgt.items (id integer); DROP VIEW meta_tgt.item_ids");
             Assert.True(await service.CopyViewOrProcedure("pgmeta.meta_src.item_ids", "pgmeta.meta_tgt.item_ids", true, userId));
             var copied = await Client.GetFromJsonAsync<JsonElement>("sql-data-api/pgmeta/metadata/meta_tgt.item_ids?loadingOptions=sqlText");
             Assert.Contains("meta_tgt.items", copied.GetProperty("sqlText").GetString());
