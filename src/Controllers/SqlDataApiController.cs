@@ -57,20 +57,19 @@ namespace TorteVan.Worksheets.WebApi.Controllers
             var loggedUser = await GetUser(accessToken);
             var userId = loggedUser?.UserId;
 
-            var qInfoRequest = new QueryInfoRequestObject
-            {
-                Select = queryPayload?.Select?.Trim(',',' ') ?? select,
-                FilterString = queryPayload?.FilterString ?? filter,
-                OrderBy = queryPayload?.OrderBy ?? orderBy,
-                Skip = queryPayload?.Skip ?? (string.IsNullOrWhiteSpace(skip)? (int?)null : int.Parse(skip)),
-                Top = queryPayload?.Top ?? (string.IsNullOrWhiteSpace(top) ? (int?)null : int.Parse(top)),
-                FilterParameters = queryPayload?.FilterParameters,
-                MainTableAlias = queryPayload?.MainTableAlias,
-                TablesJoin = queryPayload?.TablesJoin
-            };
-
             try
             {
+                var qInfoRequest = new QueryInfoRequestObject
+                {
+                    Select = queryPayload?.Select?.Trim(',',' ') ?? select,
+                    FilterString = queryPayload?.FilterString ?? filter,
+                    OrderBy = queryPayload?.OrderBy ?? orderBy,
+                    Skip = queryPayload?.Skip ?? (string.IsNullOrWhiteSpace(skip)? (int?)null : int.Parse(skip)),
+                    Top = queryPayload?.Top ?? (string.IsNullOrWhiteSpace(top) ? (int?)null : int.Parse(top)),
+                    FilterParameters = queryPayload?.FilterParameters,
+                    MainTableAlias = queryPayload?.MainTableAlias,
+                    TablesJoin = queryPayload?.TablesJoin
+                };
                 var output = (outputParam??"").ToLower() == "items" ? QueryResult.ResultTypes.Items : QueryResult.ResultTypes.Table;
                 var gridData = await _sqlDbService.QueryTableOrView(connectionName, tableOrViewName, qInfoRequest, userId, output);
 
