@@ -25,13 +25,11 @@ namespace TorteVan.Worksheets.WebApi.Controllers
             var fileInfo = new FileInfo(assembly.Location);
             var fileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(assembly.Location);
 
-            var listOptions = System.Environment.Is64BitProcess;
-            
             return Ok(new
             {
                 CompanyName = fileVersionInfo.CompanyName,
                 ProductName = fileVersionInfo.ProductName,
-                Is64BitProcess = listOptions,
+                Is64BitProcess = System.Environment.Is64BitProcess,
                 IsDebug = fileVersionInfo.IsDebug,
                 Version = fileVersionInfo.ProductVersion,
                 CurrentTime = System.DateTime.Now,

@@ -69,8 +69,8 @@ public class AppDefinitionsController : ControllerBase
 
             if (!search.SkipProjects)
             {
-                var llo = await _service.SearchContentLinks(user, searchText, searchIn);
-                results.AddRange(llo);
+                var contentLinks = await _service.SearchContentLinks(user, searchText, searchIn);
+                results.AddRange(contentLinks);
             }
 
             return Ok(results);

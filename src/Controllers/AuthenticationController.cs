@@ -14,13 +14,13 @@ namespace TorteVan.Worksheets.WebApi.Controllers
     public class AuthenticationController : ControllerBase
     {
         private readonly ILogger<AuthenticationController> _logger;
-        private readonly IAuthenticationService _securityService;
+        private readonly IAuthenticationService _authenticationService;
 
         public AuthenticationController(ILogger<AuthenticationController> logger,
-            IAuthenticationService securityService)
+            IAuthenticationService authenticationService)
         {
             _logger = logger;
-            _securityService = securityService;
+            _authenticationService = authenticationService;
         }
 
         [AllowAnonymous]
@@ -30,7 +30,7 @@ namespace TorteVan.Worksheets.WebApi.Controllers
             try
             {
                 var user =
-                    await _securityService.Login(userParam.Username, userParam.Password, this.GetClientIp());
+                    await _authenticationService.Login(userParam.Username, userParam.Password, this.GetClientIp());
                 if (user == null)
                     return BadRequest(new { message = "Username or password is incorrect" });
 
@@ -51,7 +51,7 @@ namespace TorteVan.Worksheets.WebApi.Controllers
 
             try
             {
-                var user = await _securityService.GetUserInfo(userId.Value);
+                var user = await _authenticationService.GetUserInfo(userId.Value);
                 return Ok(user);
             }
             catch (Exception ex)
@@ -76,7 +76,7 @@ namespace TorteVan.Worksheets.WebApi.Controllers
 
             try
             {
-                var userInfo = await _securityService.RegisterUser(user.FirstName, user.LastName, user.Email,
+                var userInfo = await _authenticationService.RegisterUser(user.FirstName, user.LastName, user.Email,
                     user.Username, user.Password, user.AdditionalInfo, user.AccountPricingCode, 
                     this.GetClientIp());
                 return Ok(userInfo);
@@ -95,7 +95,7 @@ namespace TorteVan.Worksheets.WebApi.Controllers
 
             try
             {
-                var result = await _securityService.CheckPermissions(appOrSql, owner, name, userId);
+                var result = await _authenticationService.CheckPermissions(appOrSql, owner, name, userId);
                 return Ok(result);
             }
             catch (Exception ex)

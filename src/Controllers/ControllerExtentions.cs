@@ -12,12 +12,12 @@ namespace TorteVan.Worksheets.WebApi.Controllers
                                   .SingleOrDefault()?.Value;
             if (string.IsNullOrWhiteSpace(userIdClaim)) return null;
 
-            if (!int.TryParse(userIdClaim, out var pUserId)) return null;
+            if (!int.TryParse(userIdClaim, out var userId)) return null;
 
 
             return new LoggedUser
                    {
-                       UserId = int.Parse(userIdClaim),
+                       UserId = userId,
                        UserName = controller.HttpContext.User.Claims
                                       .Where(x => x.Type == "userName").SingleOrDefault()?.Value,
                        IsRestricted = (controller.HttpContext.User.Claims
@@ -31,9 +31,9 @@ namespace TorteVan.Worksheets.WebApi.Controllers
             var userIdClaim = controller.HttpContext.User.Claims.Where(x => x.Type == "userId")
                                   .SingleOrDefault()?.Value;
 
-            if (!int.TryParse(userIdClaim, out var pUserId)) return null;
+            if (!int.TryParse(userIdClaim, out var userId)) return null;
 
-            return pUserId;
+            return userId;
         }
 
         public static bool TryGetCurrentUserId(this ControllerBase controller, out int userId)

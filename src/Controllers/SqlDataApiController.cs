@@ -236,8 +236,8 @@ namespace TorteVan.Worksheets.WebApi.Controllers
 
             try
             {
-                var inserted = await _sqlDbService.UpdateTable(connectionName, tableName, dto.UpdateProperties, dto.Filter, loggedUser.UserId);
-                return Ok(inserted);
+                var updatedRows = await _sqlDbService.UpdateTable(connectionName, tableName, dto.UpdateProperties, dto.Filter, loggedUser.UserId);
+                return Ok(updatedRows);
             }
             catch (Exception e)
             {
