@@ -159,7 +159,7 @@ namespace TorteVan.Worksheets.WebApi.Controllers
 
                 // If this check throws, the connection is already saved but the caller still gets
                 // 400 and no id.
-                await _sqlDbService.TestSqlServerConnection(connectorInfo.ConnectionName, user.UserId);
+                await _sqlDbService.TestSqlConnection(connectorInfo.ConnectionName, user.UserId);
                 
                 return Ok(connectionId);
             }

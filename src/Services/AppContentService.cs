@@ -99,9 +99,9 @@ namespace TorteVan.Worksheets.WebApi.Services
         /// </summary>
         public async Task<string[]> GetAppFiles(string ownerName, string appName, int? userId)
         {
-            var apps = await _dbService.SqlApi(null, ConnectionTypes.SqlServer).ExecuteReaderAsync("def.getAppFiles", reader => SqlHelper.GetValue<string>(reader, "name"), new { userId, ownerName, appName });
+            var fileNames = await _dbService.SqlApi(null, ConnectionTypes.SqlServer).ExecuteReaderAsync("def.getAppFiles", reader => SqlHelper.GetValue<string>(reader, "name"), new { userId, ownerName, appName });
 
-            return apps.ToArray();
+            return fileNames.ToArray();
         }
 
         /// <summary>

@@ -64,13 +64,13 @@ namespace TorteVan.Worksheets.WebApi.Services
 
         public async Task<int> StartTask(int taskId, string agent, int userId)
         {
-            var taskStatusId = 0;
+            var scheduledTaskRunId = 0;
             string spName = "def.startScheduledTask";
             // Reads the first column of each returned row. The last row wins, and 0 is returned if
             // the procedure yields no rows. A value that is not an integer makes int.Parse throw.
             await _dbService.SqlApi().ExecuteReaderAsync(spName, reader =>
             {
-                taskStatusId = int.Parse(reader.GetValue(0).ToString());
+                scheduledTaskRunId = int.Parse(reader.GetValue(0).ToString());
                 return new { };
             },
             new
@@ -79,7 +79,7 @@ namespace TorteVan.Worksheets.WebApi.Services
                 @agent = agent
             });
 
-            return taskStatusId;
+            return scheduledTaskRunId;
         }
 
         public async Task<string> EndTask(int scheduledTaskRunId, int status, string resultJsonString, int userId)

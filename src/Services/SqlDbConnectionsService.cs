@@ -99,7 +99,7 @@ namespace TorteVan.Worksheets.WebApi.Services
 
         public async Task<SqlDbConnectionInfo> GetDbConnection(string connectionName, SqlAccessLevel connectionLevel, int? userId)
         {
-            var connection = await _dbService.SqlApi(_dbService.AppConnectionString).ExecuteReaderAsync("sec.GetSqlConnectionAccess",
+            var connections = await _dbService.SqlApi(_dbService.AppConnectionString).ExecuteReaderAsync("sec.GetSqlConnectionAccess",
                 reader =>
                 {
                     var connectionInfo =  new SqlDbConnectionInfo();
@@ -121,7 +121,7 @@ namespace TorteVan.Worksheets.WebApi.Services
                     return connectionInfo;
                 }, new { userId = userId.HasValue ? (object)userId.Value : DBNull.Value, connectionName });
 
-            return connection.FirstOrDefault();
+            return connections.FirstOrDefault();
         }
 
         public async Task<int> SaveDbConnection(SqlDbConnectionInfo con, int userId)

@@ -65,9 +65,9 @@ namespace TorteVan.Worksheets.WebApi.Services
             return objectInfo;
         }
 
-        public async Task SaveDbObject(string connector, string dbObjectName, DbObjectInfo dbObject, int userId)
+        public async Task SaveDbObject(string connectionName, string dbObjectName, DbObjectInfo dbObject, int userId)
         {
-            var csInfo = await _dbConnectors.GetConnectionString(connector, SqlAccessLevel.Write, userId, SqlAccessLevel.Write);
+            var csInfo = await _dbConnectors.GetConnectionString(connectionName, SqlAccessLevel.Write, userId, SqlAccessLevel.Write);
 
             // A null or blank connection string is reported as an access violation rather than
             // passed on to the provider.
@@ -79,11 +79,11 @@ namespace TorteVan.Worksheets.WebApi.Services
             await _dbService.SqlMetadataApi(csInfo.ConnectionString, csInfo.ConnectionType).SaveDbObject(dbObjectName, dbObject);
         }
 
-        public async Task DeleteDbObjectName(string connectioName, string dbObjectName, int userId)
+        public async Task DeleteDbObjectName(string connectionName, string dbObjectName, int userId)
         {
             // Dropping an object takes SqlExecute as the first level and Admin as the second,
             // stricter than the Write needed to create or alter one.
-            var csInfo = await _dbConnectors.GetConnectionString(connectioName,
+            var csInfo = await _dbConnectors.GetConnectionString(connectionName,
                             SqlAccessLevel.SqlExecute, userId, SqlAccessLevel.Admin);
             await _dbService.SqlMetadataApi(csInfo.ConnectionString, csInfo.ConnectionType).DeleteDbObject(dbObjectName);
         }
@@ -117,9 +117,8 @@ namespace TorteVan.Worksheets.WebApi.Services
                 throw new UiFriendlyException($"Table {dbObjectName} doesn't have primary keys assigned. No data can be saved.");
             }
 
-            var tableName = dbObjectName;
             var saveInfo =
-                await _dbService.SqlApi(csInfo.ConnectionString, csInfo.ConnectionType).SaveData(tableName,
+                await _dbService.SqlApi(csInfo.ConnectionString, csInfo.ConnectionType).SaveData(dbObjectName,
                     saveDataDto, dbObject, saveDataDto.PrimaryKeys);
             return saveInfo;
         }
@@ -343,8 +342,7 @@ namespace TorteVan.Worksheets.WebApi.Services
                 TableData = qResult.Table
             };
             // save data
-            var saveResutl = await SaveData(tgtConnection, tgtTableName, saveDataDto, userId);
-            return saveResutl;
+            return await SaveData(tgtConnection, tgtTableName, saveDataDto, userId);
         }
 
         /// <summary>
@@ -386,27 +384,27 @@ namespace TorteVan.Worksheets.WebApi.Services
         /// Builds the connection string straight from the given settings, so no stored connection
         /// or access level is involved.
         /// </summary>
-        internal async Task<DateTime> TestSqlConnectionString(SqlDbConnectionInfo connectionConfig, int userId)
+        internal async Task<DateTime> TestSqlConnectionString(SqlDbConnectionInfo connectionInfo, int userId)
         {
-            var cs = SqlDbConnector.GetConnectionString(connectionConfig.ConnectionType.Value, connectionConfig.ConnectionConfig);
+            var cs = SqlDbConnector.GetConnectionString(connectionInfo.ConnectionType.Value, connectionInfo.ConnectionConfig);
             var result = await _dbService
-                .SqlApi(cs, connectionConfig.ConnectionType.Value)
-                .ExecuteReaderAsync(TestSqlText(connectionConfig.ConnectionType ?? ConnectionTypes.SqlServer),
+                .SqlApi(cs, connectionInfo.ConnectionType.Value)
+                .ExecuteReaderAsync(TestSqlText(connectionInfo.ConnectionType ?? ConnectionTypes.SqlServer),
                     r => r.GetDateTime(0));
             return result.First();
         }
 
-        internal async Task<IList<string>> SqlConnectionDatabases(SqlDbConnectionInfo connectionConfig, int userId)
+        internal async Task<IList<string>> SqlConnectionDatabases(SqlDbConnectionInfo connectionInfo, int userId)
         {
-            var cs = SqlDbConnector.GetConnectionString(connectionConfig.ConnectionType.Value, connectionConfig.ConnectionConfig);
+            var cs = SqlDbConnector.GetConnectionString(connectionInfo.ConnectionType.Value, connectionInfo.ConnectionConfig);
             var result = await _dbService
-                .SqlApi(cs, connectionConfig.ConnectionType.Value)
-                .ExecuteReaderAsync(GetDatabasesSqlText(connectionConfig.ConnectionType ?? ConnectionTypes.SqlServer),
+                .SqlApi(cs, connectionInfo.ConnectionType.Value)
+                .ExecuteReaderAsync(GetDatabasesSqlText(connectionInfo.ConnectionType ?? ConnectionTypes.SqlServer),
                     r => r.GetString(0));
             return result.ToList();
         }
 
-        internal async Task<bool> TestSqlServerConnection(string connectionName, int userId)
+        internal async Task<bool> TestSqlConnection(string connectionName, int userId)
         {
             var csInfo = await _dbConnectors.GetConnectionString(connectionName, SqlAccessLevel.Read, userId, SqlAccessLevel.NoAccess);
 
