@@ -49,12 +49,12 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
 
             return await Task.FromResult(list.ToArray());
 
-            void getFilesRecursively(string rootFolder, string folder = "")
+            void getFilesRecursively(string rootFolder)
             {
                 foreach (var f in Directory.GetDirectories(rootFolder))
                 {
                     var name = Path.GetFileName(f);
-                    getFilesRecursively(Path.Combine(rootFolder, name), Path.Combine(folder, name));
+                    getFilesRecursively(Path.Combine(rootFolder, name));
                 }
 
                 foreach (string filePath in Directory.GetFiles(rootFolder))
@@ -66,8 +66,7 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
 
         private string GetAppContentFolder(string appOwnerName, string appName)
         {
-            var path = ResolveInside(Path.Combine(_rootAppsDir, "apps"), $"{appOwnerName}.{appName}");
-            return path;
+            return ResolveInside(Path.Combine(_rootAppsDir, "apps"), $"{appOwnerName}.{appName}");
         }
 
         private static string ResolveInside(string baseFolder, string relativePath)

@@ -23,7 +23,7 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
             if (!File.Exists(_appsInfoFileName)) File.WriteAllText(_appsInfoFileName, "[]");
         }
 
-        public async Task<System.Collections.Generic.IList<SearchItemLink>> SearchContentLinks(LoggedUser user, string searchText, string[] searchIn)
+        public async Task<IList<SearchItemLink>> SearchContentLinks(LoggedUser user, string searchText, string[] searchIn)
         {
             return await Task.FromResult(new List<SearchItemLink>());
         }

@@ -22,7 +22,7 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
             _configuration = configuration;
             _fileName = Path.Combine(configuration["lite-mode-files-path"], "users.json");
 
-            if (!Directory.Exists(Path.Combine(new[] { configuration["lite-mode-files-path"] }))) 
+            if (!Directory.Exists(configuration["lite-mode-files-path"])) 
                     Directory.CreateDirectory(configuration["lite-mode-files-path"]);
             
             if (!File.Exists(_fileName)) File.WriteAllText(_fileName, "[]");
@@ -51,12 +51,11 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
             var secret = _configuration["JwtConfig:secret"];
             var expirationInMinutes = double.Parse(_configuration["JwtConfig:expirationInMinutes"]);
             var token = SecurityService.GenerateSecurityToken(secret, expirationInMinutes, user.UserId, user.UserName);
-            var result = await Task.FromResult(new LoggedInUserInfo
+            return await Task.FromResult(new LoggedInUserInfo
             {
                 User = user,
                 Token = token,
             });
-            return result;
         }
 
         public Task<bool> CheckPermissions(string appOrSql, string ownerName, string name, int? userId)
@@ -86,8 +85,7 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
             File.WriteAllText(_fileName, JsonSerializer.Serialize(users));
 
             user.Pwd = null;
-            var result = (UserInfo)await Task.FromResult(user);
-            return result;
+            return await Task.FromResult(user);
         }
 
         public Task<string> ShowAccessToken(int userId)

@@ -8,7 +8,7 @@ namespace TorteVan.Worksheets.WebApi.LiteServices
 {
     public class LiteScheduledTasksService : IScheduledTasksService
     {
-        public async Task<System.Collections.Generic.IList<ScheduledTaskInfo>> GetTasks(string days, string time, int userId)
+        public async Task<IList<ScheduledTaskInfo>> GetTasks(string days, string time, int userId)
         {
             return await Task.FromResult(new List<ScheduledTaskInfo>());
         }

@@ -20,7 +20,7 @@ public class LiteSqlDbConnectionsService : ISqlDbConnectionsService
         _dbService = dbService;
         _fileName = Path.Combine(configuration["lite-mode-files-path"], "db-connections.json");
 
-        if (!Directory.Exists(Path.Combine(configuration["lite-mode-files-path"])))
+        if (!Directory.Exists(configuration["lite-mode-files-path"]))
             Directory.CreateDirectory(configuration["lite-mode-files-path"]);
 
         if (!File.Exists(_fileName))

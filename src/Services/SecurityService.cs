@@ -32,9 +32,7 @@ namespace TorteVan.Worksheets.WebApi.Services
         /// The cache is owned by this instance, so each SecurityService has its own entries and
         /// nothing is shared between instances.
         /// </summary>
-        private readonly Microsoft.Extensions.Caching.Memory.IMemoryCache _cache = new
-            Microsoft.Extensions.Caching.Memory.MemoryCache(
-            new Microsoft.Extensions.Caching.Memory.MemoryCacheOptions());
+        private readonly IMemoryCache _cache = new MemoryCache(new MemoryCacheOptions());
 
         public SecurityService(IConfiguration configuration, WorksheetsDbService dbService, EMailService emailService)
         {
@@ -352,7 +350,7 @@ namespace TorteVan.Worksheets.WebApi.Services
         {
             // Any value other than "app", in any letter case, is treated as SQL (type 1). A null
             // appOrSql throws.
-            var resourceTypeId = appOrSql.ToLower() == "app" ? 2 : 1;
+            var resourceTypeId = appOrSql.ToLower() == "app" ? (int)ResourceTypes.App : (int)ResourceTypes.SqlConnection;
             var permissions = await _dbService.SqlApi().ExecuteReaderAsync(
                 "sec.checkPermissions",
                 reader => new
