@@ -1,3 +1,0 @@
-namespace TorteVan.Worksheets.WebApi.Controllers
-{
-}
